@@ -52,6 +52,7 @@ namespace HighCPUUsageProcessDisplayer
             if (currentMinute != lastRunMinute)
             {
                 lastRunMinute = currentMinute;
+                procDict.Clear();
                 Process.GetProcesses().ToList().ForEach(p =>
                 {
                     using (p)
@@ -75,8 +76,8 @@ namespace HighCPUUsageProcessDisplayer
                         if (cpu == 0) return;
                         if (c.InstanceName.Trim().ToLower() == "idle") return;
                         if (c.InstanceName.Trim().ToLower().Contains("highcpuusageprocessdisplayer")) return;
-                        // Entries are overwritten, never removed, so a process that stops
-                        // reporting keeps its last value in the ranking.
+                        // The dictionary is emptied at each sample, so a process that stops
+                        // reporting leaves the ranking.
                         procDict[c.InstanceName] = (float)cpu;
                     }
                     catch (InvalidOperationException)
@@ -93,6 +94,7 @@ namespace HighCPUUsageProcessDisplayer
                 {
                     sqliteRepo.InsertSQL(d.Key, (int)(d.Value * 100));
                 });
+                sqliteRepo.ReadSQL(ref Initialize);
             }
         }
     }

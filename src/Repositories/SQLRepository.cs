@@ -1,4 +1,5 @@
 using HighCPUUsageProcessDisplayer.Store;
+using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace HighCPUUsageProcessDisplayer.Repositories
     public class SQLRepository
     {
         #region
-        private static string connStr = "Data Source=203.0.113.5;Initial Catalog=MonitorDb;Integrated Security=False;User Id=sa;Password=<PASSWORD>;MultipleActiveResultSets=True";
+        private static string connStr = Environment.GetEnvironmentVariable("MONITORDB_CONNECTION") ?? "Data Source=203.0.113.5;Initial Catalog=MonitorDb;Integrated Security=False;User Id=sa;Password=<PASSWORD>;MultipleActiveResultSets=True";
         /// <summary>
         /// A single shared connection means calls must not overlap; each method opens and closes
         /// it.
@@ -29,7 +30,7 @@ namespace HighCPUUsageProcessDisplayer.Repositories
 
             conn.Open();
 
-            query = "SELECT TOP 5 FROM TBL_Alert AS a ";
+            query = "SELECT TOP 5 a.ProcessName, a.CpuUsage, a.time FROM [dbo].[cpuData] AS a ";
 
             command = new SqlCommand(query, conn);
 
@@ -39,11 +40,11 @@ namespace HighCPUUsageProcessDisplayer.Repositories
             {
                 while (reader.Read())
                 {
-
+                    cpuDataList.Add(new cpuData { ProcessName = reader.GetString(0), CpuUsage = reader.GetInt32(1), time = reader.GetDateTime(2) });
                 }
             }
             conn.Close();
-            return null;
+            return cpuDataList.AsQueryable();
         }
 
         /// <summary>
