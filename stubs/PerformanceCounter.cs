@@ -9,7 +9,6 @@ namespace System.Diagnostics
     {
         private TimeSpan lastCpu;
         private DateTime lastTime;
-        private bool sampled;
 
         public PerformanceCounter(string categoryName, string counterName, string instanceName)
             : this(categoryName, counterName, instanceName, true)
@@ -47,10 +46,9 @@ namespace System.Diagnostics
                 }
             }
             DateTime now = DateTime.UtcNow;
-            float value = sampled ? (float)Math.Max(0, (cpu - lastCpu).TotalMilliseconds / (now - lastTime).TotalMilliseconds * 100) : 0;
+            float value = lastTime != default ? (float)Math.Max(0, (cpu - lastCpu).TotalMilliseconds / (now - lastTime).TotalMilliseconds * 100) : 0;
             lastCpu = cpu;
             lastTime = now;
-            sampled = true;
             return value;
         }
     }
