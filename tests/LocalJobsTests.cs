@@ -49,18 +49,21 @@ namespace HighCPUUsageProcessDisplayer.Tests
             return Capture(() => program.GetMethod("everyMinute", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, null }));
         }
 
-        private static long CountYesRows()
+        private static long CountBusyTestRows()
         {
             using (SQLiteConnection connection = new SQLiteConnection("data source=databaseFile.db3"))
             {
                 connection.Open();
-                return (long)new SQLiteCommand("SELECT COUNT(*) FROM CPUTable WHERE ProcessName = 'yes'", connection).ExecuteScalar();
+                return (long)new SQLiteCommand("SELECT COUNT(*) FROM CPUTable WHERE ProcessName = 'busytest'", connection).ExecuteScalar();
             }
         }
 
         private static Process StartBusyProcess()
         {
-            return Process.Start("sh", "-c \"exec yes > /dev/null\"");
+            // A name of the test's own, so a yes the user runs meanwhile adds nothing to its reading.
+            string busy = Path.Combine(Directory.CreateTempSubdirectory().FullName, "busytest");
+            File.Copy("/usr/bin/yes", busy);
+            return Process.Start("sh", $"-c \"exec {busy} > /dev/null\"");
         }
 
         [Fact]
@@ -103,9 +106,9 @@ namespace HighCPUUsageProcessDisplayer.Tests
                     Thread.Sleep(2000);
                     string display = Sample();
                     // One busy core is 100 / cores percent, stored in hundredths.
-                    int usage = repository.GetCpuDataSQL().Single(d => d.ProcessName == "yes").CpuUsage;
+                    int usage = repository.GetCpuDataSQL().Single(d => d.ProcessName == "busytest").CpuUsage;
                     Assert.InRange(usage, 6000 / Environment.ProcessorCount, 10000 / Environment.ProcessorCount + 100);
-                    Assert.Contains($"{usage / 100m:00.00}% : yes", display);
+                    Assert.Contains($"{usage / 100m:00.00}% : busytest", display);
                 }
                 finally
                 {
@@ -126,9 +129,9 @@ namespace HighCPUUsageProcessDisplayer.Tests
                 busy.Kill();
                 busy.WaitForExit();
             }
-            Assert.Equal(1, CountYesRows());
+            Assert.Equal(1, CountBusyTestRows());
             Sample();
-            Assert.Equal(1, CountYesRows());
+            Assert.Equal(1, CountBusyTestRows());
         }
 
         [Fact]
