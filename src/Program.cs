@@ -63,7 +63,7 @@ namespace HighCPUUsageProcessDisplayer
 
                     }
                 });
-                counterList.ForEach(c =>
+                counterList.ToList().ForEach(c =>
                 {
                     try
                     {
@@ -82,7 +82,8 @@ namespace HighCPUUsageProcessDisplayer
                     }
                     catch (InvalidOperationException)
                     {
-
+                        counterList.Remove(c);
+                        c.Dispose();
                     }
                     catch (Exception)
                     {

@@ -51,5 +51,10 @@ namespace System.Diagnostics
             lastTime = now;
             return value;
         }
+
+        // Holds nothing to release.
+        public void Dispose()
+        {
+        }
     }
 }

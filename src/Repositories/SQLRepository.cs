@@ -28,22 +28,28 @@ namespace HighCPUUsageProcessDisplayer.Repositories
         {
             List<cpuData> cpuDataList = new List<cpuData>();
 
-            conn.Open();
-
-            query = "SELECT TOP 5 a.ProcessName, a.CpuUsage, a.time FROM [dbo].[cpuData] AS a ";
-
-            command = new SqlCommand(query, conn);
-
-            reader = command.ExecuteReader();
-
-            if (reader.HasRows)
+            try
             {
-                while (reader.Read())
+                conn.Open();
+
+                query = "SELECT TOP 5 a.ProcessName, a.CpuUsage, a.time FROM [dbo].[cpuData] AS a ";
+
+                command = new SqlCommand(query, conn);
+
+                reader = command.ExecuteReader();
+
+                if (reader.HasRows)
                 {
-                    cpuDataList.Add(new cpuData { ProcessName = reader.GetString(0), CpuUsage = reader.GetInt32(1), time = reader.GetDateTime(2) });
+                    while (reader.Read())
+                    {
+                        cpuDataList.Add(new cpuData { ProcessName = reader.GetString(0), CpuUsage = reader.GetInt32(1), time = reader.GetDateTime(2) });
+                    }
                 }
             }
-            conn.Close();
+            finally
+            {
+                conn.Close();
+            }
             return cpuDataList.AsQueryable();
         }
 
@@ -53,8 +59,8 @@ namespace HighCPUUsageProcessDisplayer.Repositories
         public void Insert(string processName, int cpuUsage) //Fundamental insert method, move around parameters and make sure the number of items in the parameters 
                                                              //matches the amount of columns in the insert statement and it should be fine.
         {
-           
-
+            try
+            {
                 conn.Open();
 
                 query = "INSERT INTO [dbo].[cpuData] ([ProcessName] ,[CpuUsage] ,[time]) VALUES(@processName, @cpuUsage, GETDATE())";
@@ -65,9 +71,11 @@ namespace HighCPUUsageProcessDisplayer.Repositories
                 command.Parameters.AddWithValue("@cpuUsage", cpuUsage);
 
                 command.ExecuteNonQuery();
-
+            }
+            finally
+            {
                 conn.Close();
-            
+            }
         }
 
 
