@@ -78,7 +78,7 @@ namespace HighCPUUsageProcessDisplayer
                         if (c.InstanceName.Trim().ToLower().Contains("highcpuusageprocessdisplayer")) return;
                         // The dictionary is emptied at each sample, so a process that stops
                         // reporting leaves the ranking.
-                        procDict[c.InstanceName] = (float)cpu;
+                        procDict[c.InstanceName] = cpu;
                     }
                     catch (InvalidOperationException)
                     {

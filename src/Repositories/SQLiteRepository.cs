@@ -85,7 +85,7 @@ namespace HighCPUUsageProcessDisplayer.Repositories
                         {
                             // Divides stored hundredths back to percent: an average of 1234 prints
                             // as 12.34.
-                            Console.WriteLine(((decimal)reader.GetDecimal(1)/100).ToString("00.00") +  "% : " + reader.GetString(0));
+                            Console.WriteLine((reader.GetDecimal(1)/100).ToString("00.00") +  "% : " + reader.GetString(0));
                            
                         }
                         Initialize = false;
